@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+using Swiss;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PicasaDownloader.Tests {
+  /// <summary>
+  /// Runs the program's windows as its Main does, in a per-user folder of the test's own.
+  /// </summary>
+  internal static class Ui {
+    /// <summary>
+    /// A new temporary per-user folder: ApplicationData (XDG_CONFIG_HOME) and, through its
+    /// user-dirs.dirs, the Pictures folder.
+    /// </summary>
+    public static string NewHome() {
+      string home = Path.Combine(Path.GetTempPath(), "PicasaDownloader.Tests", Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(Path.Combine(home, ".config"));
+      File.WriteAllText(Path.Combine(home, ".config", "user-dirs.dirs"),
+        string.Format("XDG_PICTURES_DIR=\"{0}\"\n", Path.Combine(home, "Pictures")));
+      Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+      return home;
+    }
+
+    /// <summary>
+    /// The program's settings, found as the program finds them: a bare file name that IniFile puts
+    /// in the per-user folder.
+    /// </summary>
+    public static IniFile Settings() {
+      return new IniFile("PicasaDownloader.ini");
+    }
+
+    /// <summary>
+    /// Runs body on a thread of its own with the window's synchronization context, as Main does.
+    /// </summary>
+    public static void Run(Action body) {
+      Exception failure = null;
+      Thread thread = new Thread(() => {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try {
+          body();
+        } catch (Exception ex) {
+          failure = ex;
+        }
+      });
+      thread.SetApartmentState(ApartmentState.STA);
+      thread.Start();
+      thread.Join();
+      if (failure != null) throw new Exception(failure.Message, failure);
+    }
+
+    /// <summary>
+    /// Shows a new main window, as Application.Run does.
+    /// </summary>
+    public static Form1 Open() {
+      Form1 form = new Form1();
+      form.Show();
+      Application.DoEvents();
+      return form;
+    }
+
+    public static T Find<T>(Control parent, string name) where T : Control {
+      return (T)parent.Controls.Find(name, true).Single();
+    }
+
+    public static void Click(Control parent, string name) {
+      Find<Button>(parent, name).PerformClick();
+      Application.DoEvents();
+    }
+
+    /// <summary>
+    /// Calls handle with the dialog of type T once it is open, from inside its modal loop.
+    /// </summary>
+    public static void WhenShown<T>(Action<T> handle) where T : Form {
+      System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+      timer.Tick += delegate {
+        T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+        if (dialog != null) {
+          timer.Stop();
+          handle(dialog);
+        }
+      };
+      timer.Start();
+    }
+  }
+}
