@@ -473,7 +473,11 @@ namespace PicasaDownloader {
           summary.Add(pe.Album, pe.Filename, CustomTranslation.sPicasaDown);
           return null;
       }
-      return new Bitmap(response.GetResponseStream());
+      // The response is closed, so that it frees its connection; the Bitmap keeps a copy of it.
+      MemoryStream stream = new MemoryStream();
+      using (response)
+        response.GetResponseStream().CopyTo(stream);
+      return new Bitmap(stream);
     }
 
     internal string GetWebPage(Uri url) {
@@ -496,6 +500,7 @@ namespace PicasaDownloader {
               stringBuilder.Append(tempString);
             }
           } while (count > 0);
+          response.Close();
         } catch (Exception ex) {
           Debug.WriteLine(ex.Message);
           return null;
