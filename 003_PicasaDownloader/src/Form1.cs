@@ -53,7 +53,9 @@ namespace PicasaDownloader {
             //
             if (!Directory.Exists(Path.GetDirectoryName(filename)))
               Directory.CreateDirectory(Path.GetDirectoryName(filename));
-            bitmap.Save(filename, ImageFormat.Jpeg);
+            // Through a FileStream: MONO_IOMAP maps the Windows path for managed file access only.
+            using (FileStream file = File.Create(filename))
+              bitmap.Save(file, ImageFormat.Jpeg);
             //
             Debug.WriteLine(string.Format(
               "Saved: \"{0} - ({1})\\{2}\" at {3}x{4}", pe.Id, pe.Album, fn, bitmap.Width, bitmap.Height));
