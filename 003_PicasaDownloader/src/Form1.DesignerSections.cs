@@ -496,7 +496,8 @@ namespace PicasaDownloader {
       this.InfoLbl.TabIndex = 8;
       this.InfoLbl.TabStop = true;
       this.InfoLbl.Text = "Ready for use";
-      this.InfoLbl.TextAlign = System.Drawing.ContentAlignment.TopRight;
+      // Mono draws and hit-tests a LinkLabel's text only where it is aligned left.
+      this.InfoLbl.TextAlign = System.Drawing.ContentAlignment.TopLeft;
       this.InfoLbl.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.InfoLabel_LinkClicked);
       // 
       // SetupBtn
