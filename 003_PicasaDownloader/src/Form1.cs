@@ -46,7 +46,7 @@ namespace PicasaDownloader {
           //
           string filename = string.Format(@"{0}\{1}", path, p);
           if (!IsInsideFolder(filename, downloadDir)) {
-            summary.Add(pe.Album, filename, CustomTranslation.sIssuesWithFile);
+            summary.Add(pe.Album, filename, string.Format(CustomTranslation.sIssuesWithFile, filename));
             return;
           }
           try {
@@ -61,7 +61,7 @@ namespace PicasaDownloader {
               "Saved: \"{0} - ({1})\\{2}\" at {3}x{4}", pe.Id, pe.Album, fn, bitmap.Width, bitmap.Height));
             e.Result = true;
           } catch (ExternalException) {
-            summary.Add(pe.Album, filename, CustomTranslation.sIssuesWithFile);
+            summary.Add(pe.Album, filename, string.Format(CustomTranslation.sIssuesWithFile, filename));
           }
           #endregion
         }
