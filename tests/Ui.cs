@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -18,8 +19,10 @@ namespace PicasaDownloader.Tests {
     /// A new temporary per-user folder: ApplicationData (XDG_CONFIG_HOME) and, through its
     /// user-dirs.dirs, the Pictures folder.
     /// </summary>
+    public static readonly string Base = Path.Combine(Path.GetTempPath(), "PicasaDownloader.Tests", Guid.NewGuid().ToString("N"));
+
     public static string NewHome() {
-      string home = Path.Combine(Path.GetTempPath(), "PicasaDownloader.Tests", Guid.NewGuid().ToString("N"));
+      string home = Path.Combine(Base, Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(Path.Combine(home, ".config"));
       File.WriteAllText(Path.Combine(home, ".config", "user-dirs.dirs"),
         string.Format("XDG_PICTURES_DIR=\"{0}\"\n", Path.Combine(home, "Pictures")));
@@ -35,22 +38,37 @@ namespace PicasaDownloader.Tests {
       return new IniFile("PicasaDownloader.ini");
     }
 
+    private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+    static Ui() {
+      Thread thread = new Thread(() => {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        foreach (Action action in Work.GetConsumingEnumerable())
+          action();
+      });
+      thread.IsBackground = true;
+      thread.SetApartmentState(ApartmentState.STA);
+      thread.Start();
+    }
+
     /// <summary>
-    /// Runs body on a thread of its own with the window's synchronization context, as Main does.
+    /// Runs body on the one thread that holds the windows, with the window's synchronization
+    /// context, as Main does.
     /// </summary>
     public static void Run(Action body) {
       Exception failure = null;
-      Thread thread = new Thread(() => {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try {
-          body();
-        } catch (Exception ex) {
-          failure = ex;
-        }
-      });
-      thread.SetApartmentState(ApartmentState.STA);
-      thread.Start();
-      thread.Join();
+      using (ManualResetEventSlim done = new ManualResetEventSlim()) {
+        Work.Add(() => {
+          try {
+            body();
+          } catch (Exception ex) {
+            failure = ex;
+          } finally {
+            done.Set();
+          }
+        });
+        done.Wait();
+      }
       if (failure != null) throw new Exception(failure.Message, failure);
     }
 
@@ -79,7 +97,7 @@ namespace PicasaDownloader.Tests {
     public static void WhenShown<T>(Action<T> handle) where T : Form {
       System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
       timer.Tick += delegate {
-        T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+        T dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Modal);
         if (dialog != null) {
           timer.Stop();
           handle(dialog);
