@@ -178,7 +178,7 @@ namespace PicasaDownloader {
 
     private void InfoLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
       if (e.Button == MouseButtons.Left) {
-        System.Diagnostics.Process.Start("explorer.exe", this.MyDownloadDir);
+        System.Diagnostics.Process.Start("explorer.exe", "\"" + this.MyDownloadDir + "\"");
       } else {
         folderBrowserDialog1.SelectedPath = this.MyDownloadDir;
         folderBrowserDialog1.ShowNewFolderButton = true;
