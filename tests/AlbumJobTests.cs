@@ -247,7 +247,8 @@ namespace PicasaDownloader.Tests {
       // Records the folder that the program opens Windows Explorer with.
       string bin = Path.Combine(home, "bin");
       Directory.CreateDirectory(bin);
-      File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$1\" > " + Path.Combine(home, "opened") + "\n");
+      string opened = Path.Combine(home, "opened");
+      File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$1\" >> " + opened + "\n");
       Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
       Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
       Ui.Run(() => {
@@ -259,8 +260,11 @@ namespace PicasaDownloader.Tests {
             browser.SelectedPath = chosen;
             ((Button)dialog.AcceptButton).PerformClick();
           });
+          ClickLink(link, MouseButtons.Left);
+          Opened(opened, 1);
           ClickLink(link, MouseButtons.Right);
           ClickLink(link, MouseButtons.Left);
+          Opened(opened, 2);
           Select(List(form, "alice"), 0);
           Ui.Click(form, "DownloadBtn");
         }
@@ -269,9 +273,12 @@ namespace PicasaDownloader.Tests {
         Assert.Equal(chosen, ini.ReadString("Setup", "DownloadPath", ""));
       }
       Assert.True(File.Exists(Path.Combine(chosen, Album, "a b.jpg")));
-      for (int i = 0; i < 50 && !File.Exists(Path.Combine(home, "opened")); i++)
+      Assert.Equal(new[] { Path.Combine(home, "Pictures") + "\\PicasaDownloaded\\/", chosen + "/" }, File.ReadAllLines(opened));
+    }
+
+    private static void Opened(string file, int times) {
+      for (int i = 0; i < 50 && (!File.Exists(file) || File.ReadAllLines(file).Length < times); i++)
         System.Threading.Thread.Sleep(100);
-      Assert.Equal(chosen + "/\n", File.ReadAllText(Path.Combine(home, "opened")));
     }
 
     [Fact]
