@@ -983,6 +983,7 @@ namespace Swiss
 
         private void languageSelector_SelectedIndexChanged(object sender, EventArgs e)
         {
+            SetLanguage(((TranslationDlg.LanguageComboBoxItem)languageSelector.SelectedItem).Value);
             LoadTranslation(((TranslationDlg.LanguageComboBoxItem)languageSelector.SelectedItem).Value);
             UseBtn.Enabled = true;
         }
