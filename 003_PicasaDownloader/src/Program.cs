@@ -5,6 +5,7 @@ namespace PicasaDownloader {
   static class Program {
     [STAThread]
     static void Main() {
+      Application.EnableVisualStyles();
       Application.Run(new Form1());
     }
   }
