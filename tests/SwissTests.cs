@@ -88,7 +88,7 @@ namespace PicasaDownloader.Tests {
       ini.EraseSection("b");
       Assert.Equal("[A]\ny=2\nNew=5\n", ini.Text);
       ini.Clear();
-      Assert.Equal(0, ini.Count);
+      Assert.Empty(ini);
     }
 
     [Fact]
