@@ -141,25 +141,23 @@ namespace PicasaDownloader.Tests {
           string text = null;
           form.InfoToolTip.OwnerDraw = true;
           form.InfoToolTip.Draw += (sender, e) => text = e.ToolTipText;
-          Select(list, 0);
-          list.ContextMenuStrip.Items["InfoMenuItem"].PerformClick();
-          for (int i = 0; i < 20 && text == null; i++) {
-            Application.DoEvents();
-            System.Threading.Thread.Sleep(50);
-          }
-          Assert.Equal("Summer: Holiday", form.InfoToolTip.ToolTipTitle);
+          // Album Info on the row, then the text the tooltip draws
+          Func<int, string> info = index => {
+            text = null;
+            Select(list, index);
+            list.ContextMenuStrip.Items["InfoMenuItem"].PerformClick();
+            for (int i = 0; i < 20 && text == null; i++) {
+              Application.DoEvents();
+              System.Threading.Thread.Sleep(50);
+            }
+            return text;
+          };
           Assert.Equal("\r\nTitle: Summer: Holiday\r\nSubtitle: At sea\r\nUser Id: alice\r\nAlbum Id: 1001\r\n" +
-            "Number of Photos: 2\r\nHeight: 300px\r\nWidth: 400px\r\nType: image/jpeg", text);
+            "Number of Photos: 2\r\nHeight: 300px\r\nWidth: 400px\r\nType: image/jpeg", info(0));
+          Assert.Equal("Summer: Holiday", form.InfoToolTip.ToolTipTitle);
           // An empty album, with no subtitle
           list.Items[0].Selected = false;
-          Select(list, 1);
-          text = null;
-          list.ContextMenuStrip.Items["InfoMenuItem"].PerformClick();
-          for (int i = 0; i < 20 && text == null; i++) {
-            Application.DoEvents();
-            System.Threading.Thread.Sleep(50);
-          }
-          Assert.Equal("\r\nTitle: 1002\r\nUser Id: alice\r\nAlbum Id: 1002\r\nNumber of Photos: none", text);
+          Assert.Equal("\r\nTitle: 1002\r\nUser Id: alice\r\nAlbum Id: 1002\r\nNumber of Photos: none", info(1));
         }
       });
     }
