@@ -450,7 +450,9 @@ namespace PicasaDownloader {
       int cnt;
       using (new WaitCursor()) {
         Abort = false;
-        this.Enabled = false;
+        // The form stays enabled, so that the Escape key reaches Form1_KeyDown.
+        Control[] enabled = this.Controls.Cast<Control>().Where(c => c.Enabled).ToArray();
+        foreach (Control c in enabled) c.Enabled = false;
         Total = listView1.SelectedItems.Count;
         cnt = 1;
         //
@@ -462,7 +464,7 @@ namespace PicasaDownloader {
           cnt++;
         }
         this.InfoLbl.Text = string.Format(CustomTranslation.sAlbumsFetched, Total);
-        this.Enabled = true;
+        foreach (Control c in enabled) c.Enabled = true;
       }
     }
 
