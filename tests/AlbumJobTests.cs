@@ -96,6 +96,39 @@ namespace PicasaDownloader.Tests {
       });
     }
 
+    [Fact]
+    public void EscapeDuringADownloadStopsItAtTheNextPhoto() {
+      bool enabled = false;
+      string[] row = null;
+      Ui.Run(() => {
+        using (Form1 form = Ui.Open()) {
+          ListView list = List(form, "alice");
+          Select(list, 0);
+          // Escape pressed on the window once the download has begun; it arrives while the first photo loads.
+          LinkLabel status = Ui.Find<LinkLabel>(form, "InfoLbl");
+          status.TextChanged += delegate {
+            if (!status.Text.StartsWith("Fetching Album")) return;
+            enabled = form.Enabled;
+            Process.Start("xdotool", "windowfocus --sync " + form.Handle + " key Escape").WaitForExit();
+          };
+          Ui.WhenShown<Summary>(summary => {
+            row = Ui.Find<ListView>(summary, "listView1").Items.Cast<ListViewItem>().Single()
+              .SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+            Ui.Click(summary, "CloseBtn");
+          });
+          // A click on the button gives it the focus.
+          Ui.Find<Button>(form, "DownloadBtn").Focus();
+          Ui.Click(form, "DownloadBtn");
+          Assert.Equal("1 of 2", list.Items[0].SubItems[3].Text);
+        }
+      });
+      // A disabled window takes no keys.
+      Assert.True(enabled);
+      Assert.Equal(new[] { "Summer# Holiday", "big.jpg", "Aborting download, Escape key pressed." }, row);
+      Assert.True(File.Exists(Downloaded("a b.jpg")));
+      Assert.False(File.Exists(Downloaded("big.jpg")));
+    }
+
     /// <summary>
     /// Sends the requests to the stand-in, but those for one photo to a port where nothing listens.
     /// </summary>
