@@ -96,6 +96,11 @@ namespace PicasaDownloader.Tests {
       });
     }
 
+    private static string[][] Rows(Summary summary) {
+      return Ui.Find<ListView>(summary, "listView1").Items.Cast<ListViewItem>()
+        .Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToArray();
+    }
+
     [Fact]
     public void EscapeDuringADownloadStopsItAtTheNextPhoto() {
       bool enabled = false;
@@ -112,8 +117,7 @@ namespace PicasaDownloader.Tests {
             Process.Start("xdotool", "windowfocus --sync " + form.Handle + " key Escape").WaitForExit();
           };
           Ui.WhenShown<Summary>(summary => {
-            row = Ui.Find<ListView>(summary, "listView1").Items.Cast<ListViewItem>().Single()
-              .SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+            row = Assert.Single(Rows(summary));
             Ui.Click(summary, "CloseBtn");
           });
           // A click on the button gives it the focus.
@@ -154,8 +158,7 @@ namespace PicasaDownloader.Tests {
           ListView list = List(form, "alice");
           Select(list, 0);
           Ui.WhenShown<Summary>(summary => {
-            rows = Ui.Find<ListView>(summary, "listView1").Items.Cast<ListViewItem>()
-              .Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToArray();
+            rows = Rows(summary);
             Ui.Click(summary, "CloseBtn");
           });
           Ui.Click(form, "DownloadBtn");
