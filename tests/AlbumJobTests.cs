@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Linq;
 
 using Swiss;
 using Xunit;
@@ -92,6 +94,12 @@ namespace PicasaDownloader.Tests {
           form.FullSizeDownload = true;
           form.GetAlbums();
           Assert.Equal(new Size(2000, 1500), SizeOf(Downloaded("big.jpg")));
+          // An empty album, whose feed has no entries
+          list.Items[0].Selected = false;
+          Select(list, 1);
+          Ui.Click(form, "DownloadBtn");
+          Assert.Equal("0 of 0", list.Items[1].SubItems[3].Text);
+          Assert.True(Ui.Find<Button>(form, "DownloadBtn").Enabled);
         }
       });
     }
@@ -193,7 +201,7 @@ namespace PicasaDownloader.Tests {
           Assert.Equal("Summer: Holiday", form.InfoToolTip.ToolTipTitle);
           // An empty album, with no subtitle
           list.Items[0].Selected = false;
-          Assert.Equal("\r\nTitle: 1002\r\nUser Id: alice\r\nAlbum Id: 1002\r\nNumber of Photos: none", info(1));
+          Assert.Equal("\r\nTitle: Cakes & \"Candles\"\r\nUser Id: alice\r\nAlbum Id: 1002\r\nNumber of Photos: none", info(1));
         }
       });
     }
@@ -202,14 +210,24 @@ namespace PicasaDownloader.Tests {
     public void PreviewWritesAPageOfThumbnailsLinkingToThePhotos() {
       string page = Path.Combine(Path.GetTempPath(), "PicasaDownloader.html");
       File.Delete(page);
+      string empty = null;
       Ui.Run(() => {
         using (Form1 form = Ui.Open()) {
           ListView list = List(form, "alice");
-          Select(list, 0);
+          Select(list, 1);
           // Under Mono, Process.Start of the page throws after the page is written.
+          Record.Exception(() => list.ContextMenuStrip.Items["PreviewMenuItem"].PerformClick());
+          empty = File.ReadAllText(page);
+          list.Items[1].Selected = false;
+          Select(list, 0);
           Record.Exception(() => list.ContextMenuStrip.Items["PreviewMenuItem"].PerformClick());
         }
       });
+      // An empty album, whose title's markup characters the page shows as text
+      XNamespace x = "http://www.w3.org/1999/xhtml";
+      XDocument document = XDocument.Load(XmlReader.Create(new StringReader(empty), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }));
+      Assert.Equal("Cakes & \"Candles\" by alice", document.Root.Element(x + "head").Element(x + "title").Value);
+      Assert.Empty(document.Descendants(x + "img"));
       string html = File.ReadAllText(page);
       Assert.Contains("<title>Summer# Holiday by alice</title>", html);
       Assert.Contains("href=\"http://picasaweb.google.com/photos/alice/1001/a b.jpg\"><img src=\"http://picasaweb.google.com/photos/alice/1001/s144/a b.jpg\"", html);

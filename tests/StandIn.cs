@@ -20,6 +20,7 @@ namespace PicasaDownloader.Tests {
       File.WriteAllText(Path.Combine(Data, "alice/1001/album.txt"),
         "title=Summer: Holiday\nsubtitle=At sea\nupdated=2009-08-02T18:30:00.000Z\n");
       Directory.CreateDirectory(Path.Combine(Data, "alice/1002"));
+      File.WriteAllText(Path.Combine(Data, "alice/1002/album.txt"), "title=Cakes & \"Candles\"\n");
       File.WriteAllText(Path.Combine(Data, "de.txt"), "album=Album\nalbums=Alben\nfetched=abgerufen\nlist=Auflisten\npublic=Öffentliche\nfound=gefunden\n");
       Server = new PicasaWebServer(Data, 0);
     }

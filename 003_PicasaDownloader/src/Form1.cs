@@ -28,7 +28,7 @@ namespace PicasaDownloader {
       e.Result = false;
       //
       try {
-        Bitmap bitmap = GetBitmap(pe);
+        using (Bitmap bitmap = GetBitmap(pe))
         if (bitmap != null) {
           string downloadDir = MyDownloadDir;
           string path = string.Format(@"{0}{1} - ({2})", downloadDir, pe.Id, pe.Album);
@@ -268,7 +268,7 @@ namespace PicasaDownloader {
         if (!string.IsNullOrEmpty(response)) {
           JObject jsonObject = JObject.Parse(response);
           JObject feed = (JObject)jsonObject["feed"];
-          JArray albums = (JArray)feed["entry"];
+          JArray albums = (JArray)feed["entry"] ?? new JArray();
           progressBar1.Minimum = 0;
           progressBar1.Value = 0;
           progressBar1.Maximum = albums.Count;
@@ -385,7 +385,7 @@ namespace PicasaDownloader {
         if (!string.IsNullOrEmpty(response)) {
           JObject jsonObject = JObject.Parse(response);
           JObject feed = (JObject)jsonObject["feed"];
-          JArray albums = (JArray)feed["entry"];
+          JArray albums = (JArray)feed["entry"] ?? new JArray();
           //
           pe.Album = CleanupTitle((string)feed["title"]["$t"]);
           pe.Title = (string)feed["title"]["$t"];
@@ -430,11 +430,11 @@ namespace PicasaDownloader {
                   "  margin:auto;\r\n" +
                   "}\r\n";
               }
-              body += string.Format("<div class=\"img\"><div class=\"img" + w.ToString() + "\"><a onclick=\"function(){3}window.open(this.href,'_blank');return false;{4}\" href=\"{0}\"><img src=\"{1}\" alt=\"{2}\" /></a></div><div class=\"desc\">{2}</div></div>\r\n", pe.Url, pe.ThumbUrl, pe.Filename, '{', '}');
+              body += string.Format("<div class=\"img\"><div class=\"img" + w.ToString() + "\"><a onclick=\"window.open(this.href,'_blank');return false;\" href=\"{0}\"><img src=\"{1}\" alt=\"{2}\" /></a></div><div class=\"desc\">{2}</div></div>\r\n", WebUtility.HtmlEncode(pe.Url.ToString()), WebUtility.HtmlEncode(pe.ThumbUrl.ToString()), WebUtility.HtmlEncode(pe.Filename));
               thumb++;
             }
           }
-          return string.Format(template, pe.Album, pe.Owner, pe.Title, style, body);
+          return string.Format(template, WebUtility.HtmlEncode(pe.Album), WebUtility.HtmlEncode(pe.Owner), WebUtility.HtmlEncode(pe.Title), style, body);
         } else {
           if (index != -1) {
             listView1.Items[index].SubItems[listView1.Items[index].SubItems.Count - 1].Text = 
@@ -579,7 +579,7 @@ namespace PicasaDownloader {
           if (!string.IsNullOrEmpty(response)) {
             JObject jsonObject = JObject.Parse(response);
             JObject feed = (JObject)jsonObject["feed"];
-            JArray albums = (JArray)feed["entry"];
+            JArray albums = (JArray)feed["entry"] ?? new JArray();
             //
             string s = "\r\n";
             s += CustomTranslation.sTitle + " " + (string)feed["title"]["$t"] + "\r\n";

@@ -255,6 +255,8 @@ namespace PicasaWeb {
     }
 
     private static byte[] Json(JObject feed) {
+      // A feed with no entries has no "entry" at all.
+      if (!feed["entry"].HasValues) feed.Remove("entry");
       return Encoding.UTF8.GetBytes(new JObject(new JProperty("feed", feed)).ToString());
     }
     #endregion
