@@ -16,14 +16,14 @@ namespace PicasaDownloader.Tests {
     [Fact]
     public void TextKeepsCommentsPaddedToTheirColumn() {
       IniFile ini = new IniFile();
-      ini.Text = "top=lost\n[Main]\n  Key = Value ; a comment\n; alone\nPath=C:\\x;y\n[Other]\nA=1\n";
+      ini.Text = "top=kept\n[Main]\n  Key = Value ; a comment\n; alone\nPath=C:\\x;y\n[Other]\nA=1\n";
       Assert.Equal("Value", ini.ReadString("Main", "Key", ""));
       Assert.Equal("a comment", ini.ReadComment("Main", "Key"));
       Assert.Equal("C:\\x", ini.ReadString("Main", "Path", ""));
-      Assert.Equal("[Main]\nKey=" + "Value".PadRight(68) + ";a comment\n" + "".PadRight(72) + ";alone\n" +
+      Assert.Equal("top=kept\n[Main]\nKey=" + "Value".PadRight(68) + ";a comment\n" + "".PadRight(72) + ";alone\n" +
         "Path=" + "C:\\x".PadRight(67) + ";y\n\n[Other]\nA=1\n", ini.Text);
       ini.CommentPadding = 12;
-      Assert.Equal("Key=Value   ;a comment", ini.Text.Split('\n')[1]);
+      Assert.Equal("Key=Value   ;a comment", ini.Text.Split('\n')[2]);
       ini.IgnoreComment = true;
       ini.Text = "[Main]\nPath=C:\\x;y\n";
       Assert.Equal("C:\\x;y", ini.ReadString("Main", "Path", ""));
@@ -109,6 +109,13 @@ namespace PicasaDownloader.Tests {
       }
       Assert.False(File.Exists(first));
       Assert.Equal("[S]\nK=1\n", File.ReadAllText(second));
+      // Renamed to its own name, and a section erased
+      using (IniFile ini = new IniFile(second)) {
+        ini.Rename(second);
+        Assert.True(File.Exists(second));
+        ini.EraseSection("S");
+        Assert.True(ini.Dirty);
+      }
       using (IniFile ini = new IniFile("bare.ini")) {
         Assert.Equal(Path.Combine(TranslationDlg.ResourcePath, "bare.ini"), ini.FileName);
       }

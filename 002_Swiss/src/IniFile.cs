@@ -137,6 +137,7 @@ namespace Swiss {
 			// are removed.
 			for (int i = Count - 1; i >= 0; i--) {
 				if (this[i].Section.Equals(aSection, StringComparison.OrdinalIgnoreCase)) {
+					fDirty = true;
 					this.RemoveAt(i);
 				}
 			}
@@ -363,10 +364,9 @@ namespace Swiss {
 		public StringDictionary ReadSection(string aSection) {
 			var section = new StringDictionary();
 			foreach (IniFileLine il in this) {
-        // Unlike the other lookups, ReadSection and ReadSectionValues match the section name with
-        // case-sensitive Equals. StringDictionary.Add throws if the same key appears twice in the
-        // section, and it stores keys in lower case.
-        if (il.Section.Equals(aSection) && il.Key.Trim().Length > 0)
+        // Like the other lookups, the section name is matched ignoring case. StringDictionary.Add
+        // throws if the same key appears twice in the section, and it stores keys in lower case.
+        if (il.Section.Equals(aSection, StringComparison.OrdinalIgnoreCase) && il.Key.Trim().Length > 0)
         section.Add(il.Key, il.Value);
       }
 			return section;
@@ -381,7 +381,7 @@ namespace Swiss {
 		public StringCollection ReadSectionValues(string aSection) {
 			var section = new StringCollection();
 			foreach (IniFileLine il in this) {
-        if (il.Section.Equals(aSection) && il.Value.Trim().Length > 0)
+        if (il.Section.Equals(aSection, StringComparison.OrdinalIgnoreCase) && il.Value.Trim().Length > 0)
           section.Add(il.Value);
       }
 			return section;
@@ -521,10 +521,10 @@ namespace Swiss {
 		[IsTestedAttribute]
 		public void Rename(string aFileName) {
 			var oldname = FileName;
-			// The new file is saved first, and the old one is deleted only afterwards. If the new
-			// name resolves to the same path as the old one, the file just saved is deleted.
+			// The new file is saved first, and the old one is deleted only afterwards, unless the new
+			// name resolves to the same path as the old one.
 			SaveToFile(aFileName);
-			if (File.Exists(oldname)) {
+			if (File.Exists(oldname) && !oldname.Equals(FileName, StringComparison.OrdinalIgnoreCase)) {
 				File.Delete(oldname);
 			}
 		}
@@ -954,9 +954,9 @@ namespace Swiss {
 			var fLastSection = "";
 
 			foreach (IniFileLine item in this) {
-        // Entries with an empty section are never written, so lines that appear before the first
-        // header are lost on save.
-        if (item.Section.Length == 0) continue;
+        // Entries with an empty section, the lines before the first header, are written before it.
+        // One that comes after a header is left out, as it would need a header of its own.
+        if (item.Section.Length == 0 && fLastSection.Length > 0) continue;
 
         // A header is written whenever the section differs from the previous entry, ignoring case.
         // Entries of one section that are not adjacent produce a repeated header.
