@@ -128,6 +128,8 @@ namespace PicasaDownloader.Tests {
             Raise(view, "OnKeyUp", new KeyEventArgs(Keys.F2));
             TextBox editor = view.Controls.OfType<TextBox>().Single();
             editor.Text = "dropped";
+            // A letter whose code ends in 0x0D, as Enter's does
+            Raise(editor, "OnKeyPress", new KeyPressEventArgs('č'));
             Raise(editor, "OnKeyPress", new KeyPressEventArgs((char)27));
             string afterEscape = row.SubItems[2].Text;
             bool redBefore = row.BackColor == System.Drawing.Color.Red;
@@ -150,7 +152,13 @@ namespace PicasaDownloader.Tests {
     public void OkTranslatesTheWindowAndKeepsTheLanguageWhileCancelChangesNothing() {
       Ui.Run(() => {
         using (Form1 form = Ui.Open()) {
+          // OK with no text translated keeps the window's texts
+          Ui.WhenShown<TranslationDlg>(dialog => Ui.Click(dialog, "OKBtn"));
+          Ui.Click(form, "TranslateBtn");
+          Assert.Equal("List", Ui.Find<Button>(form, "ListBtn").Text);
           Ui.WhenShown<TranslationDlg>(dialog => {
+            // "en", the language it opens with, has no entry of its own
+            Ui.Click(dialog, "UseBtn");
             Choose(dialog, "German (Germany)");
             Ui.Click(dialog, "UseBtn");
             Ui.Click(dialog, "CancelBtn");

@@ -412,14 +412,13 @@ namespace Swiss
         }
 
         /// <summary>
-        /// Rows are painted red when the placeholder pattern gives a different result for the
-        /// translated and the original text. The pattern only matches single-digit placeholders
-        /// such as {0}.
+        /// Rows are painted red when the translated and the original text hold different
+        /// placeholders. The pattern only matches single-digit placeholders such as {0}.
         /// </summary>
         private void CheckItem(ListViewItem lvi)
         {
-            if (System.Text.RegularExpressions.Regex.Match(lvi.SubItems[2].Text, "{(\\d)}").Groups.Count !=
-                System.Text.RegularExpressions.Regex.Match(lvi.SubItems[1].Text, "{(\\d)}").Groups.Count)
+            if (!System.Text.RegularExpressions.Regex.Matches(lvi.SubItems[2].Text, "{(\\d)}").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).Distinct().OrderBy(v => v).SequenceEqual(
+                System.Text.RegularExpressions.Regex.Matches(lvi.SubItems[1].Text, "{(\\d)}").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).Distinct().OrderBy(v => v)))
             {
                 lvi.BackColor = System.Drawing.Color.Red;
             }
@@ -579,7 +578,7 @@ namespace Swiss
 
         /// <summary>
         /// Overwrites any existing file for this language and writes every row, including empty
-        /// translations. Translate later assigns those empty strings to the members.
+        /// translations. Translate later leaves the members of those empty strings unchanged.
         /// </summary>
         private void SaveTranslation(string TranslateTo)
         {
@@ -966,7 +965,8 @@ namespace Swiss
 
         private void UseBtn_Click(object sender, EventArgs e)
         {
-            UseLanguage = ((TranslationDlg.LanguageComboBoxItem)languageSelector.SelectedItem).Value;
+            // With no combo entry selected, the dialog's own language is kept.
+            UseLanguage = languageSelector.SelectedItem == null ? Language : ((TranslationDlg.LanguageComboBoxItem)languageSelector.SelectedItem).Value;
             UseBtn.Enabled = false;
         }
 
@@ -1022,7 +1022,7 @@ namespace Swiss
         /// </summary>
         void textBox_KeyPress(object sender, KeyPressEventArgs e)
         {
-            switch ((byte)e.KeyChar)
+            switch ((int)e.KeyChar)
             {
                 case 13:
                     if (textBox.Tag != null)
@@ -1135,6 +1135,8 @@ namespace Swiss
                 System.Resources.ResourceReader rr = new System.Resources.ResourceReader(resourcepath);
                 foreach (System.Collections.DictionaryEntry rkv in rr)
                 {
+                    // A text not translated yet keeps the text it has.
+                    if (!string.IsNullOrEmpty((string)rkv.Value))
                     {
                         string key = (string)rkv.Key;
                         Translation.TranslateMember(key, (string)rkv.Value);
