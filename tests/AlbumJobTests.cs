@@ -226,7 +226,8 @@ namespace PicasaDownloader.Tests {
       // An empty album, whose title's markup characters the page shows as text
       XNamespace x = "http://www.w3.org/1999/xhtml";
       XDocument document = XDocument.Load(XmlReader.Create(new StringReader(empty), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }));
-      Assert.Equal("Cakes & \"Candles\" by alice", document.Root.Element(x + "head").Element(x + "title").Value);
+      Assert.Equal("Cakes & #Candles# by alice", document.Root.Element(x + "head").Element(x + "title").Value);
+      Assert.Equal("Cakes & \"Candles\"", document.Descendants(x + "meta").Single(m => (string)m.Attribute("name") == "Description").Attribute("content").Value);
       Assert.Empty(document.Descendants(x + "img"));
       string html = File.ReadAllText(page);
       Assert.Contains("<title>Summer# Holiday by alice</title>", html);

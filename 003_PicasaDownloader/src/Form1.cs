@@ -247,8 +247,8 @@ namespace PicasaDownloader {
     //====================================================================================
     internal string CleanupTitle(string title) {
       // Turn the illegal filename characters in hashtags
-      //   / ? < > \\ : * | ”
-      char[] c = new char[]{'/', '?', '<', '>', '\\', ':', '*', '|', '”'};
+      //   / ? < > \\ : * | " ”
+      char[] c = new char[]{'/', '?', '<', '>', '\\', ':', '*', '|', '"', '”'};
       string Title = title;
       foreach (char a in c) {
         Title = Title.Replace(a, '#');
