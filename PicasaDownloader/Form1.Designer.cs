@@ -307,7 +307,7 @@ namespace PicasaDownloader {
       // Do some Inits
 
       // Make sure the download directory exists
-      string downloaddir = string.Format(@"{0}", MyDownloadDir);
+      string downloaddir = MyDownloadDir;
       if (!Directory.Exists(downloaddir)) {
         Directory.CreateDirectory(downloaddir);
       }
@@ -444,14 +444,14 @@ namespace PicasaDownloader {
       this.InfoMenuItem.Name = "InfoMenuItem";
       this.InfoMenuItem.Size = new System.Drawing.Size(137, 22);
       this.InfoMenuItem.Text = "Album Info";
-      this.InfoMenuItem.Click += new System.EventHandler(this.propertiesToolStripMenuItem_Click);
+      this.InfoMenuItem.Click += new System.EventHandler(this.InfoMenuItem_Click);
       // 
       // PreviewMenuItem
       // 
       this.PreviewMenuItem.Name = "PreviewMenuItem";
       this.PreviewMenuItem.Size = new System.Drawing.Size(137, 22);
       this.PreviewMenuItem.Text = "Preview";
-      this.PreviewMenuItem.Click += new System.EventHandler(this.previewToolStripMenuItem_Click);
+      this.PreviewMenuItem.Click += new System.EventHandler(this.PreviewMenuItem_Click);
       // 
       // toolStripMenuItem1
       // 

@@ -40,9 +40,9 @@ namespace PicasaDownloader {
           if (string.IsNullOrEmpty(p.Trim())) p = fn;
           p = p.Replace("{" + CustomTranslation.sOriginalName.ToLower() + "}", fn);
           p = p.Replace("{" + CustomTranslation.sNumber.ToLower() + "}", pe.Number.ToString("D4"));
-          p = p.Replace("{" + CustomTranslation.sId.ToLower() + "}", pe.Id.ToString());
-          p = p.Replace("{" + CustomTranslation.sOwner.ToLower() + "}", pe.Owner.ToString());
-          p = p.Replace("{" + CustomTranslation.sAlbum.ToLower() + "}", pe.Album.ToString());
+          p = p.Replace("{" + CustomTranslation.sId.ToLower() + "}", pe.Id);
+          p = p.Replace("{" + CustomTranslation.sOwner.ToLower() + "}", pe.Owner);
+          p = p.Replace("{" + CustomTranslation.sAlbum.ToLower() + "}", pe.Album);
           //
           string filename = string.Format(@"{0}\{1}", path, p);
           if (!IsInsideFolder(filename, downloadDir)) {
@@ -196,7 +196,7 @@ namespace PicasaDownloader {
       this.DownloadBtn.Enabled = ((ListView)sender).SelectedIndices.Count > 0;
     }
 
-    private void previewToolStripMenuItem_Click(object sender, EventArgs e) {
+    private void PreviewMenuItem_Click(object sender, EventArgs e) {
       using (new WaitCursor()) {
         if (listView1.SelectedItems.Count > 0 && listView1.SelectedItems[0].Focused) {
           Debug.WriteLine(listView1.SelectedItems[0].Text);
@@ -210,7 +210,7 @@ namespace PicasaDownloader {
         }
       }
     }
-    private void propertiesToolStripMenuItem_Click(object sender, EventArgs e) {
+    private void InfoMenuItem_Click(object sender, EventArgs e) {
       ShowAlbumInfoTip();
     }
     #endregion
@@ -268,10 +268,10 @@ namespace PicasaDownloader {
         if (!string.IsNullOrEmpty(response)) {
           JObject jsonObject = JObject.Parse(response);
           JObject feed = (JObject)jsonObject["feed"];
-          JArray albums = (JArray)feed["entry"] ?? new JArray();
+          JArray photos = (JArray)feed["entry"] ?? new JArray();
           progressBar1.Minimum = 0;
           progressBar1.Value = 0;
-          progressBar1.Maximum = albums.Count;
+          progressBar1.Maximum = photos.Count;
           //
           pe.Album = CleanupTitle((string)feed["title"]["$t"]);
           pe.Pattern = this.Pattern;
@@ -280,10 +280,9 @@ namespace PicasaDownloader {
           string[] uri = ((string)feed["id"]["$t"]).Split('/');
           pe.Owner = uri[uri.Length-3];
           pe.Id = uri.Last();
-          foreach (JObject item in albums) {
-            string s = (string)((item["content"])["src"]);
+          foreach (JObject item in photos) {
+            string s = (string)item["content"]["src"];
             // remove %20s from url (or rather turn them into spaces)
-            s = s.Replace("%20", " ");
             s = s.Replace("%20", " ");
             // remove %22s from url (or rather turn them into quotes)
             s = s.Replace("%22", "\"");
@@ -294,7 +293,7 @@ namespace PicasaDownloader {
             Debug.WriteLine("Downloading: \"" + s + "\"");
             //
             pe.Url = new System.Uri(s);
-            pe.Title = (string)(((item["content"])["title"]));
+            pe.Title = (string)item["content"]["title"];
             pe.Filename = s.Split('/').Last();
             JArray medias = (JArray)item["media$group"]["media$thumbnail"];
             pe.ThumbUrl = new Uri((string)medias[0]["url"]);
@@ -320,7 +319,7 @@ namespace PicasaDownloader {
         } else {
           if (index != -1) {
             listView1.Items[index].SubItems[listView1.Items[index].SubItems.Count - 1].Text = 
-              string.Format("{0}", "Error");
+              "Error";
           }
         }
         return progressBar1.Maximum;
@@ -385,7 +384,7 @@ namespace PicasaDownloader {
         if (!string.IsNullOrEmpty(response)) {
           JObject jsonObject = JObject.Parse(response);
           JObject feed = (JObject)jsonObject["feed"];
-          JArray albums = (JArray)feed["entry"] ?? new JArray();
+          JArray photos = (JArray)feed["entry"] ?? new JArray();
           //
           pe.Album = CleanupTitle((string)feed["title"]["$t"]);
           pe.Title = (string)feed["title"]["$t"];
@@ -393,10 +392,9 @@ namespace PicasaDownloader {
           string[] uri = ((string)feed["id"]["$t"]).Split('/');
           pe.Owner = uri[uri.Length-3];
           pe.Id = uri.Last();
-          foreach (JObject item in albums) {
-            string s = (string)((item["content"])["src"]);
+          foreach (JObject item in photos) {
+            string s = (string)item["content"]["src"];
             // remove %20s from url (or rather turn them into spaces)
-            s = s.Replace("%20", " ");
             s = s.Replace("%20", " ");
             // remove %22s from url (or rather turn them into quotes)
             s = s.Replace("%22", "\"");
@@ -409,13 +407,13 @@ namespace PicasaDownloader {
             int thumb_ = Math.Min(2, medias.Count);
             if (thumb_ > 0) {
               pe.ThumbUrl = new Uri((string)medias[thumb_-1]["url"]);
-              int w = ((int)medias[thumb_-1]["width"]);
-              int h = ((int)medias[thumb_-1]["height"]);
+              int w = (int)medias[thumb_-1]["width"];
+              int h = (int)medias[thumb_-1]["height"];
               int height = margin + Math.Max(w,h);
               if (thumb == 0) {
                 style += "div.img" + h.ToString() + " { \r\n" +
                   "  width:" + (h+16).ToString() + "px; \r\n" +
-                  "  height:" + (height).ToString() + "px; \r\n" +
+                  "  height:" + height.ToString() + "px; \r\n" +
                   "  position:relative; \r\n" +
                   "  color:#FFE4B5; \r\n" +
                   "  border:medium none; \r\n" +
@@ -423,7 +421,7 @@ namespace PicasaDownloader {
                   "}\r\n";
                 style += "div.img" + w.ToString() + " { \r\n" +
                   "  width:" + (w+16).ToString() + "px; \r\n" +
-                  "  height:" + (height).ToString() + "px; \r\n" +
+                  "  height:" + height.ToString() + "px; \r\n" +
                   "  position:relative; \r\n" +
                   "  color:#FFE4B5; \r\n" +
                   "  border:medium none; \r\n" +
@@ -438,7 +436,7 @@ namespace PicasaDownloader {
         } else {
           if (index != -1) {
             listView1.Items[index].SubItems[listView1.Items[index].SubItems.Count - 1].Text = 
-              string.Format("{0}", "Error");
+              "Error";
           }
         }
         return null;
@@ -460,7 +458,7 @@ namespace PicasaDownloader {
           if (Abort) break;
           this.InfoLbl.Text = string.Format(CustomTranslation.sFetchingAlbum, cnt, Total);
           this.Update();
-          int nop = this.GetAlbum(lvi.Text);
+          this.GetAlbum(lvi.Text);
           cnt++;
         }
         this.InfoLbl.Text = string.Format(CustomTranslation.sAlbumsFetched, Total);
@@ -531,15 +529,15 @@ namespace PicasaDownloader {
             JArray albums = (JArray)feed["entry"];
             if (albums != null) {
               foreach (JObject item in albums) {
-                string id = (string)((item["id"])["$t"]);
+                string id = (string)item["id"]["$t"];
                 string pid = id.Split('/').Last().Split('?').First();
-                string ti = CleanupTitle((string)(item["title"])["$t"]);
+                string ti = CleanupTitle((string)item["title"]["$t"]);
                 ListViewItem lvi = listView1.Items.Add(pid);
                 lvi.SubItems.Add(ti);
                 lvi.SubItems.Add(string.Empty);
                 try {
-                  DateTime pubdate = DateTime.Parse((string)(item["published"])["$t"]);
-                  DateTime upddate = DateTime.Parse((string)(item["updated"])["$t"]);
+                  DateTime pubdate = DateTime.Parse((string)item["published"]["$t"]);
+                  DateTime upddate = DateTime.Parse((string)item["updated"]["$t"]);
                   lvi.SubItems[lvi.SubItems.Count - 1].Text = upddate.ToShortDateString();
                 } finally {
                 }
@@ -579,19 +577,19 @@ namespace PicasaDownloader {
           if (!string.IsNullOrEmpty(response)) {
             JObject jsonObject = JObject.Parse(response);
             JObject feed = (JObject)jsonObject["feed"];
-            JArray albums = (JArray)feed["entry"] ?? new JArray();
+            JArray photos = (JArray)feed["entry"] ?? new JArray();
             //
             string s = "\r\n";
             s += CustomTranslation.sTitle + " " + (string)feed["title"]["$t"] + "\r\n";
-            if (!string.IsNullOrEmpty((string)feed["subtitle"]["$t"])) s += CustomTranslation.sSubTitle + " " + ((string)feed["subtitle"]["$t"]).ToString() + "\r\n";
+            if (!string.IsNullOrEmpty((string)feed["subtitle"]["$t"])) s += CustomTranslation.sSubTitle + " " + (string)feed["subtitle"]["$t"] + "\r\n";
             string[] uri = ((string)feed["id"]["$t"]).Split('/');
             s += CustomTranslation.sUserId + " " + uri[uri.Length - 3] + "\r\n";
             s += CustomTranslation.sAlbumId + " " + uri.Last() + "\r\n";
-            if (albums.Count > 0 && ((JArray)albums[0]["media$group"]["media$content"]).Count > 0) {
-              s += CustomTranslation.sNumberOfPhotos + " " + albums.Count.ToString() + "\r\n";
-              s += CustomTranslation.sHeight + " " + albums[0]["media$group"]["media$content"][0]["height"] + "px\r\n";
-              s += CustomTranslation.sWidth + " " + albums[0]["media$group"]["media$content"][0]["width"] + "px\r\n";
-              s += CustomTranslation.sType + " " + albums[0]["media$group"]["media$content"][0]["type"];
+            if (photos.Count > 0 && ((JArray)photos[0]["media$group"]["media$content"]).Count > 0) {
+              s += CustomTranslation.sNumberOfPhotos + " " + photos.Count.ToString() + "\r\n";
+              s += CustomTranslation.sHeight + " " + photos[0]["media$group"]["media$content"][0]["height"] + "px\r\n";
+              s += CustomTranslation.sWidth + " " + photos[0]["media$group"]["media$content"][0]["width"] + "px\r\n";
+              s += CustomTranslation.sType + " " + photos[0]["media$group"]["media$content"][0]["type"];
             } else {
               s += CustomTranslation.sNumberOfPhotos + " " + CustomTranslation.sNone;
             }
