@@ -70,9 +70,8 @@ namespace Swiss
                 System.Drawing.Rectangle rc = (System.Drawing.Rectangle)c.GetType().GetProperty("Bounds").GetValue(c, null);
                 c.GetType().GetProperty("Text").SetValue(c, text, null);
                 System.Drawing.Rectangle ra = (System.Drawing.Rectangle)c.GetType().GetProperty("Bounds").GetValue(c, null);
-                System.Drawing.Rectangle rd = new System.Drawing.Rectangle(
+                return new System.Drawing.Rectangle(
                     ra.Left - rc.Left, ra.Top - rc.Top, ra.Width - rc.Width, ra.Height - rc.Height);
-                return rd;
             }
 
             /// <summary>
@@ -242,7 +241,7 @@ namespace Swiss
         /// Returns the key that CanTranslate matched, preferring the full tag over the primary
         /// subtag, or "" when neither is offered.
         /// </summary>
-        private string SupportedLangauge
+        private string SupportedLanguage
         {
             get
             {
@@ -328,11 +327,10 @@ namespace Swiss
 
             if (charset == null)
             {
-                System.IO.MemoryStream ms1 = ms;
-                ms1.Seek(0, System.IO.SeekOrigin.Begin);
+                ms.Seek(0, System.IO.SeekOrigin.Begin);
                 // Charset names are ASCII, so decoding the body as ASCII is enough to find the
                 // name.
-                System.IO.StreamReader sr1 = new System.IO.StreamReader(ms1, System.Text.Encoding.ASCII);
+                System.IO.StreamReader sr1 = new System.IO.StreamReader(ms, System.Text.Encoding.ASCII);
                 string s1 = sr1.ReadToEnd();
                 if (s1 != null)
                 {
@@ -373,8 +371,7 @@ namespace Swiss
             }
             ms.Seek(0, System.IO.SeekOrigin.Begin);
             StreamReader sr = new System.IO.StreamReader(ms, encoding);
-            string resp = sr.ReadToEnd();
-            return resp;
+            return sr.ReadToEnd();
         }
 
         private void AddLocales()
@@ -442,7 +439,7 @@ namespace Swiss
         /// </summary>
         private String GetWebPage(Uri url)
         {
-            using (WaitCursor wc = new WaitCursor())
+            using (new WaitCursor())
             {
                 try
                 {
@@ -621,7 +618,7 @@ namespace Swiss
 					// found is kept.
 					if (!GoogleTranslations.ContainsKey(ietflang))
                     {
-                    	GoogleTranslations.Add(idMatch.Groups["lang"].Value + idMatch.Groups["langsuffix"].Value, idMatch.Groups["name"].Value + namesuffix);
+                    	GoogleTranslations.Add(ietflang, langname);
                     }
                 }
             }
@@ -643,7 +640,7 @@ namespace Swiss
                     languageSelector.SelectedItem = l;
                     if (CanTranslate)
                     {
-                        label1.Text = l.Value + " | Google Translate available for: " + SupportedLangauge;
+                        label1.Text = l.Value + " | Google Translate available for: " + SupportedLanguage;
                     }
                     else
                     {
@@ -994,7 +991,7 @@ namespace Swiss
         /// </summary>
         private void proposeAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            using (WaitCursor wc = new WaitCursor())
+            using (new WaitCursor())
             {
                 foreach (ListViewItem lvi in TranslationView.Items)
                 {
