@@ -214,15 +214,15 @@ namespace Swiss {
 					var bytes = (byte[])(object)aDefaultValue;
 					// The array passed as the default decides how many elements are expected and
 					// receives the parsed values; the returned checksum is discarded.
-					var sum1 = ReadStruct(aSection, aKey, ref bytes);
+					ReadStruct(aSection, aKey, ref bytes);
 					return (T)(object)bytes;
 				case "UInt16[]":
 					var uint16s = (UInt16[])(object)aDefaultValue;
-					var sum2 = ReadStruct(aSection, aKey, ref uint16s);
+					ReadStruct(aSection, aKey, ref uint16s);
 					return (T)(object)uint16s;
 				case "UInt32[]":
 					var uint32s = (UInt32[])(object)aDefaultValue;
-					var sum3 = ReadStruct(aSection, aKey, ref uint32s);
+					ReadStruct(aSection, aKey, ref uint32s);
 					return (T)(object)uint32s;
 				default:
 					Debug.WriteLine(string.Format("Unsupported Type '{0}' for 'Read<T>'", t.Name));
@@ -424,8 +424,7 @@ namespace Swiss {
 
     // A pseudo checksum based on a string of byte values
     public byte ReadChecksum(string aSection, string aKey) {
-			string item = ReadString(aSection, aKey, "");
-			return CalcCheckSum(item);
+			return CalcCheckSum(ReadString(aSection, aKey, ""));
 		}
 
     // Reads a string of byte values and converts them to a byte array of given size, counting
@@ -944,28 +943,27 @@ namespace Swiss {
 		
     private void Sort() {
 			fDirty = true;
-			IComparer isc = new SectionSorter();
-			InnerList.Sort(isc);
+			InnerList.Sort(new SectionSorter());
 		}
 		
     [IsTestedAttribute]
 		private string _GetText() {
 			StringWriter ts = new StringWriter();
-			var fLastSection = "";
+			var lastSection = "";
 
 			foreach (IniFileLine item in this) {
         // Entries with an empty section, the lines before the first header, are written before it.
         // One that comes after a header is left out, as it would need a header of its own.
-        if (item.Section.Length == 0 && fLastSection.Length > 0) continue;
+        if (item.Section.Length == 0 && lastSection.Length > 0) continue;
 
         // A header is written whenever the section differs from the previous entry, ignoring case.
         // Entries of one section that are not adjacent produce a repeated header.
-        if (!fLastSection.Equals(item.Section, StringComparison.OrdinalIgnoreCase)) {
-          if (fLastSection.Length > 0) {
+        if (!lastSection.Equals(item.Section, StringComparison.OrdinalIgnoreCase)) {
+          if (lastSection.Length > 0) {
             ts.WriteLine("");
           }
           ts.WriteLine("[{0}]", item.Section);
-          fLastSection = item.Section;
+          lastSection = item.Section;
         }
         if (item.Comment.Length == 0) {
 					if (item.Key.Length == 0) {
@@ -1051,21 +1049,20 @@ namespace Swiss {
       // folder in a subfolder named after the product; any other path is made absolute against the
       // current directory. For example "app.ini" becomes ApplicationData\ProductName\app.ini,
       // while ".\app.ini" is not bare and resolves to the working directory.
-      var IniFilename = IniFileName;
-      var fExePath = Path.GetDirectoryName(Application.ExecutablePath);
-      if (IniFilename == Path.GetFileName(IniFilename)) {
+      var exePath = Path.GetDirectoryName(Application.ExecutablePath);
+      if (IniFileName == Path.GetFileName(IniFileName)) {
         var appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var appDataSubDir = Application.ProductName;
         if (string.IsNullOrEmpty(appDataSubDir)) {
           // When ProductName is empty, the last folder of the executable's directory is used
           // instead, with any extension stripped by ChangeExtension, which can leave a trailing
           // dot.
-          var folders = fExePath.Split(System.IO.Path.DirectorySeparatorChar);
+          var folders = exePath.Split(System.IO.Path.DirectorySeparatorChar);
           appDataSubDir = Path.ChangeExtension(folders[folders.Length - 1], "");
         }
-        fFileName = Path.Combine(Path.Combine(appDataDir, appDataSubDir), IniFilename);
+        fFileName = Path.Combine(Path.Combine(appDataDir, appDataSubDir), IniFileName);
       } else {
-        fFileName = Path.GetFullPath(IniFilename);
+        fFileName = Path.GetFullPath(IniFileName);
       }
     }
 
