@@ -14,13 +14,13 @@ using Xunit;
 
 namespace PicasaDownloader.Tests {
   /// <summary>
-  /// The album jobs, from the main window, against the stand-in server.
+  /// Listing, downloading and showing albums from the main window, against the stand-in server.
   /// </summary>
-  public class AlbumJobTests {
+  public class AlbumTests {
     private const string Album = "1001 - (Summer# Holiday)";
     private string home;
 
-    public AlbumJobTests() {
+    public AlbumTests() {
       home = Ui.NewHome();
       StandIn.Use();
     }
