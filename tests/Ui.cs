@@ -31,24 +31,41 @@ namespace PicasaDownloader.Tests {
     }
 
     /// <summary>
-    /// The program's settings, found as the program finds them: a bare file name that IniFile puts
-    /// in the per-user folder.
+    /// The program's settings, found as the program finds them: the product's name with .ini, a bare
+    /// file name that IniFile puts in the per-user folder. The tests run in the test host's
+    /// AppDomain, so the product is the test host.
     /// </summary>
     public static IniFile Settings() {
-      return new IniFile("PicasaDownloader.ini");
+      return new IniFile(Path.ChangeExtension(Application.ProductName, ".ini"));
     }
 
     private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
 
+    /// <summary>
+    /// Returns once the window thread has opened the display, and throws if it could not: under
+    /// Mono that at times fails, and the test host lets the thread die unseen, so each test would
+    /// wait for it for ever.
+    /// </summary>
     static Ui() {
+      Exception failure = null;
+      ManualResetEventSlim ready = new ManualResetEventSlim();
       Thread thread = new Thread(() => {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try {
+          SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        } catch (Exception ex) {
+          failure = ex;
+          return;
+        } finally {
+          ready.Set();
+        }
         foreach (Action action in Work.GetConsumingEnumerable())
           action();
       });
       thread.IsBackground = true;
       thread.SetApartmentState(ApartmentState.STA);
       thread.Start();
+      ready.Wait();
+      if (failure != null) throw new Exception(failure.Message, failure);
     }
 
     /// <summary>
